@@ -2009,7 +2009,7 @@ namespace ProdConfig
 			//Dic regular
 			int lenStandard = 10;
 
-			for (int i = 0; i < dicOfUUId.Length - lenStandard; i++)
+			for (int i = 0; i <= dicOfUUId.Length - lenStandard; i++)
 			{
 				if (uuid.Contains(dicOfUUId.Substring(i, lenStandard)))
 				{
