@@ -58,14 +58,9 @@ namespace ProductConfig.Tests
             File.WriteAllText(Path.Combine(Dir, "host.xml"), "<host>" + OwnerSid + instances + "</host>");
         }
 
-        /// <summary>
-        /// A process of that name, as the program sees it among the running processes
-        /// </summary>
         internal Process Start(string name)
         {
-            string exe = Path.Combine(Dir, name);
-            File.Copy("/bin/sleep", exe, true);
-            Process process = Process.Start(exe, "300");
+            Process process = InProcess.StartProcess(name);
             processes.Add(process);
             return process;
         }
@@ -145,6 +140,7 @@ namespace ProductConfig.Tests
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "registry"));
             Environment.SetEnvironmentVariable("PRODUCTCONFIG_HOST_DATA", HostData);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "data"));
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("en-US");
             Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
         }
@@ -166,6 +162,16 @@ namespace ProductConfig.Tests
             CleanProgramData();
         }
 
+        /// <summary>
+        /// A process of that name, as the program sees it among the running processes
+        /// </summary>
+        internal static Process StartProcess(string name)
+        {
+            string exe = Path.Combine(Dir, name);
+            File.Copy("/bin/sleep", exe, true);
+            return Process.Start(exe, "300");
+        }
+
         internal static RegistryKey Key(string key)
         {
             return Registry.LocalMachine.CreateSubKey(key);
@@ -173,10 +179,20 @@ namespace ProductConfig.Tests
 
         internal static object Call(string type, string method, params object[] args)
         {
-            MethodInfo info = Program.GetType(type).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            return Invoke(Program.GetType(type), null, method, args);
+        }
+
+        internal static object CallOn(object instance, string method, params object[] args)
+        {
+            return Invoke(instance.GetType(), instance, method, args);
+        }
+
+        private static object Invoke(Type type, object instance, string method, object[] args)
+        {
+            MethodInfo info = type.GetMethod(method, BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             try
             {
-                return info.Invoke(null, args);
+                return info.Invoke(instance, args);
             }
             catch (TargetInvocationException e)
             {
