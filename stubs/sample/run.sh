@@ -6,6 +6,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 exe=${PRODUCTCONFIG_EXE:-$here/../../src/bin/Debug/net48/ProductConfig.exe}
+[ -f "$exe" ] || dotnet build "$here/../../src" -v quiet
 run=$(mktemp -d)
 cp -r "$here/registry" "$run/registry"
 mkdir -p "$run/home" "$run/programfiles"
