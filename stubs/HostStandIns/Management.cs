@@ -18,7 +18,7 @@ namespace System.Management
             QueryString = queryString;
         }
 
-        public string QueryString { get; set; }
+        public string QueryString { get; private set; }
     }
 
     public class ManagementObjectSearcher : IDisposable
@@ -87,7 +87,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementBaseObject> instances;
 
@@ -109,10 +109,6 @@ namespace System.Management
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
-        }
-
-        public void Dispose()
-        {
         }
 
         public class ManagementObjectEnumerator : IEnumerator

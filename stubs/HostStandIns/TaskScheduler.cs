@@ -125,13 +125,9 @@ namespace IXVEVO.SupportFramework.Service.Scheduler
 
     public class TaskTriggerCollection
     {
-        internal List<ITimeTrigger> Triggers = new List<ITimeTrigger>();
-
         public ITimeTrigger Create(TaskTriggerType type)
         {
-            ITimeTrigger trigger = new TimeTrigger();
-            Triggers.Add(trigger);
-            return trigger;
+            return new TimeTrigger();
         }
     }
 
