@@ -28,13 +28,13 @@ namespace ProductConfig.Tests
         internal readonly string Dir = Path.Combine(Path.GetTempPath(), "productconfig-" + Guid.NewGuid().ToString("N"));
         private readonly List<Process> processes = new List<Process>();
 
-        internal HostRun(string hpsaVersion = "8.8.0.0", string productType = "Notebook")
+        internal HostRun(string hpsaVersion = "8.8.0.0")
         {
             Directory.CreateDirectory(ProgramFiles);
             Directory.CreateDirectory(McAfee);
             InProcess.CleanProgramData();
             SetLocal(@"SOFTWARE\Velvito-Calmelix\HPSATest", "debug", "True");
-            SetLocal(ConstantPaths.HPSA_HKLM, "Version", hpsaVersion, "ProductLine", "Consumer Notebook KV", "ProductType", productType);
+            SetLocal(ConstantPaths.HPSA_HKLM, "Version", hpsaVersion, "ProductLine", "Consumer Notebook KV", "ProductType", "Notebook");
             SetLocal(ConstantPaths.Devices_HKLM);
             Host(VendorPC + Windows10);
         }
