@@ -209,7 +209,7 @@ namespace IXVEVO.SupportFramework.Service.Scheduler
         {
             XElement tasks = TaskStore.Load();
             XElement folder = TaskStore.FindFolder(tasks, folderPath);
-            folder.Elements("task").Where(t => (string)t.Attribute("name") == path).Remove();
+            folder.Elements("task").Where(t => string.Equals((string)t.Attribute("name"), path, StringComparison.OrdinalIgnoreCase)).Remove();
             folder.Add(new XElement("task", new XAttribute("name", path), new XAttribute("state", TaskState.Ready),
                 definition.Actions.OfType<IExecAction>().Select(a => new XElement("exec",
                     new XAttribute("path", a.Path ?? ""), new XAttribute("arguments", a.Arguments ?? ""), new XAttribute("workingDirectory", a.WorkingDirectory ?? "")))));
