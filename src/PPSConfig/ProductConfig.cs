@@ -938,7 +938,7 @@ namespace ProductConfig
                             mcafeeProduct = avProducts[i];
                         }
                         avProducts[i].Status = (AVProduct.StatusType)Convert.ToInt16(xmlAvProducts[i].Attributes["product-status"].Value);
-                        avProducts[i].SignatureUpToDate = (xmlAvProducts[i].Attributes["product-status"].Value == "1");
+                        avProducts[i].SignatureUpToDate = (xmlAvProducts[i].Attributes["signature-status"].Value == "1");
                     }
 
                     if (mcafeeProduct != null)

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -9,7 +11,7 @@ namespace ProductConfig.Tests
     /// </summary>
     public class AntivirusTests
     {
-        private const string McAfee = "<summary><productdetails product-type='AV' product-name='McAfee Total Protection' product-status='3' /></summary>";
+        private const string McAfee = "<summary><productdetails product-type='AV' product-name='McAfee Total Protection' product-status='3' signature-status='1' /></summary>";
 
         private static string Status(string expired, string daysSinceExpiry, string daysLeft)
         {
@@ -62,7 +64,17 @@ namespace ProductConfig.Tests
         {
             Assert.Equal("  ", AntivirusKeys("8.4.0.0", null, McAfee, Status("0", "0", "30")));
             Assert.Equal("  ", AntivirusKeys("8.5.0.0", null, null, null));
-            Assert.Equal("  ", AntivirusKeys("8.5.0.0", null, "<summary><productdetails product-type='AV' product-name='Defender' product-status='0' /></summary>", Status("0", "0", "30")));
+            Assert.Equal("  ", AntivirusKeys("8.5.0.0", null, "<summary><productdetails product-type='AV' product-name='Defender' product-status='0' signature-status='1' /></summary>", Status("0", "0", "30")));
+        }
+
+        [Fact]
+        public void SignatureFreshnessIsReadFromTheSignatureStatus()
+        {
+            AntivirusKeys("8.5.0.0", null, "<summary><productdetails product-type='AV' product-name='Defender' product-status='0' signature-status='1' /><productdetails product-type='AV' product-name='Other' product-status='1' signature-status='0' /></summary>", "");
+            Array products = (Array)InProcess.CallOn(Activator.CreateInstance(InProcess.Program.GetType("ProductConfig.McAfeeAPI")), "GetAVProducts");
+            FieldInfo signatureUpToDate = products.GetValue(0).GetType().GetField("SignatureUpToDate");
+            Assert.True((bool)signatureUpToDate.GetValue(products.GetValue(0)));
+            Assert.False((bool)signatureUpToDate.GetValue(products.GetValue(1)));
         }
     }
 }

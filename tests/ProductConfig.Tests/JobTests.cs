@@ -221,7 +221,7 @@ namespace ProductConfig.Tests
         {
             using (HostRun host = new HostRun())
             {
-                File.WriteAllText(Path.Combine(host.McAfee, "SummaryProtectionStatus.xml"), "<summary><productdetails product-type='AV' product-name='McAfee LiveSafe' product-status='0' /></summary>");
+                File.WriteAllText(Path.Combine(host.McAfee, "SummaryProtectionStatus.xml"), "<summary><productdetails product-type='AV' product-name='McAfee LiveSafe' product-status='0' signature-status='1' /></summary>");
                 File.WriteAllText(Path.Combine(host.McAfee, "McAfeeProtectionStatus.xml"), "<status><mcafeeSubscriptionstatus><expirydetails expired='0' trial='0' days-since-expiry='0' days-left='30' /></mcafeeSubscriptionstatus></status>");
 
                 host.Run("/noreport");
