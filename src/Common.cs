@@ -275,18 +275,18 @@ namespace ProductConfig
         /// <returns></returns>
         public static string GetValidHPRegPath(bool isRemote = false)
         {
-            string koreanPath = "SOFTWARE\\";
+            string regPath = "SOFTWARE\\";
             try
             {
                 if (!isRemote)
                 {
-					koreanPath = "SOFTWARE\\" + Set64BitPath() + "Velvito" +"-Calmelix\\";
+					regPath = "SOFTWARE\\" + Set64BitPath() + "Velvito" +"-Calmelix\\";
                 }
                 else
                 {
-                    koreanPath = @"SOFTWARE\Velvito" + @"-Calmelix\";
+                    regPath = @"SOFTWARE\Velvito" + @"-Calmelix\";
                 }
-                return koreanPath;
+                return regPath;
             }
             catch (Exception exc)
             {
@@ -306,12 +306,12 @@ namespace ProductConfig
         {
             try
             {
-                string koreanPath = path.Replace("Velvito" + "-Calmelix", "IXVEVO");
-                if (koreanPath.EndsWith("IXVEVO"))
+                string validPath = path.Replace("Velvito" + "-Calmelix", "IXVEVO");
+                if (validPath.EndsWith("IXVEVO"))
                 {
-                    koreanPath = koreanPath + @"\IXVEVO Support Framework";
+                    validPath = validPath + @"\IXVEVO Support Framework";
                 }
-                if (Directory.Exists(koreanPath))
+                if (Directory.Exists(validPath))
                 {
                     return path.Replace("Velvito" +"-Calmelix", "IXVEVO");
                 }

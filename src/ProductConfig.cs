@@ -436,7 +436,7 @@ namespace ProductConfig
                 PropertyInfo assemblyProperty = null;
                 MethodInfo assemblyMethod = null;
                 string className_assemblyName = assemblyName + "_" + className;
-                Type[] agrSig = new Type[0];
+                Type[] argSig = new Type[0];
                 lock (LastParameterSet)
                 {
                     if (LastParameterSet.ContainsKey(Thread.CurrentThread.ManagedThreadId))
@@ -453,16 +453,16 @@ namespace ProductConfig
                 else if (args.GetType().BaseType.Name == "Array")
                 {
                     argsObjs = (object[])args;
-                    agrSig = new Type[argsObjs.Length];
-                    for (Int32 i = 0; i < agrSig.Length; i++)
+                    argSig = new Type[argsObjs.Length];
+                    for (Int32 i = 0; i < argSig.Length; i++)
                     {
                         if (argsObjs[i] == null)
                         {
-                            agrSig[i] = typeof(object).MakeByRefType();
+                            argSig[i] = typeof(object).MakeByRefType();
                         }
                         else
                         {
-                            agrSig[i] = argsObjs[i].GetType();
+                            argSig[i] = argsObjs[i].GetType();
                         }
                     }
                 }
@@ -473,7 +473,7 @@ namespace ProductConfig
 
                 LastParameterSet.Add(Thread.CurrentThread.ManagedThreadId, argsObjs);
 
-                string memberFull = assemblyName + "_" + className + "_" + memberName + "_" + agrSig.Length;
+                string memberFull = assemblyName + "_" + className + "_" + memberName + "_" + argSig.Length;
                 lock (ClassReferences)
                 {
                     if (ClassReferences.ContainsKey(className_assemblyName))
@@ -665,7 +665,7 @@ namespace ProductConfig
                                         MemberReferences.Add(memberFull, assemblyField);
                                         break;
                                     case MemberTypes.Property:
-                                        assemblyProperty = assemblyClass.GetProperty(memberName, agrSig);
+                                        assemblyProperty = assemblyClass.GetProperty(memberName, argSig);
                                         if (assemblyProperty == null)
                                         {
                                             assemblyProperty = assemblyClass.GetProperty(memberName);
@@ -674,7 +674,7 @@ namespace ProductConfig
                                         MemberReferences.Add(memberFull, assemblyProperty);
                                         break;
                                     case MemberTypes.Method:
-                                        assemblyMethod = assemblyClass.GetMethod(memberName, agrSig);
+                                        assemblyMethod = assemblyClass.GetMethod(memberName, argSig);
                                         if (assemblyMethod == null)
                                         {
                                             assemblyMethod = assemblyClass.GetMethod(memberName);

@@ -21,13 +21,13 @@ namespace ProductConfig
                 if (cartridgesDetail.Count > 0)
                 {
                     List<Cartridge> InkCartridges = new List<Cartridge>();
-                    foreach (InkToner PoI in cartridgesDetail)
+                    foreach (InkToner inkToner in cartridgesDetail)
                     {
                         string prefix = "ink";
-                        if (PoI.Type == "toner")
+                        if (inkToner.Type == "toner")
                             prefix = "toner";
-                        deviceKey.SetValue(prefix + "_" + PoI.Cartridge.N, PoI.Cartridge.S + ":" + PoI.Cartridge.L);
-                        InkCartridges.Add(PoI.Cartridge);
+                        deviceKey.SetValue(prefix + "_" + inkToner.Cartridge.N, inkToner.Cartridge.S + ":" + inkToner.Cartridge.L);
+                        InkCartridges.Add(inkToner.Cartridge);
                     }
 
                     BuildInkLevelHistory(serialNumber, InkCartridges);

@@ -1413,11 +1413,11 @@ namespace ProdConfig
 			string ssfVersion = string.Empty;
 			try
 			{
-				using (RegistryKey HPSafvKey = Registry.LocalMachine.OpenSubKey(Common.GetValidHPRegPath(false) + @"\HPSSF"))
+				using (RegistryKey hpssfKey = Registry.LocalMachine.OpenSubKey(Common.GetValidHPRegPath(false) + @"\HPSSF"))
 				{
-					if (HPSafvKey != null)
+					if (hpssfKey != null)
 					{
-						ssfVersion = (string)HPSafvKey.GetValue("Version", "");
+						ssfVersion = (string)hpssfKey.GetValue("Version", "");
 					}
 					return ssfVersion;
 				}

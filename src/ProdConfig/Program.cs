@@ -951,7 +951,7 @@ namespace ProdConfig
                 _warranty.UserDevice = userDevice;
 
                 DateTime newEOSDate = _warranty.GetDefaultEOS();
-                DateTime olEOSDate = DateTime.MinValue;
+                DateTime oldEOSDate = DateTime.MinValue;
 
                 string regPath = string.Empty;
 
@@ -978,8 +978,8 @@ namespace ProdConfig
 
                     string regValue = (string)_warranty.UserDevice.DeviceKey.GetValue("EOSDate", "");
                     if (!string.IsNullOrEmpty(regValue)) {
-                        olEOSDate = Convert.ToDateTime((string)_warranty.UserDevice.DeviceKey.GetValue("EOSDate", ""));
-                        if (olEOSDate < newEOSDate) {
+                        oldEOSDate = Convert.ToDateTime((string)_warranty.UserDevice.DeviceKey.GetValue("EOSDate", ""));
+                        if (oldEOSDate < newEOSDate) {
                             if (DebugLog.IsDebug) {
                                 DebugLog.LogDebugMessage("Registry EOS date is earlier than calculated EOS date,override the 'EOSDate'.", DebugLog.IndentType.None);
                             }
@@ -1261,14 +1261,14 @@ namespace ProdConfig
         private static void SetShowHPRecoveryKey()
         {
             try {
-                using (RegistryKey devicesKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Targeting_HKLM, true)) {
-                    if (devicesKey != null) {
+                using (RegistryKey targetingKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Targeting_HKLM, true)) {
+                    if (targetingKey != null) {
                         // Check whether HP Recovery Manager exists.
                         if (CheckRecovery()) {
-                            devicesKey.SetValue("ShowHPRecovery", true);
+                            targetingKey.SetValue("ShowHPRecovery", true);
                         }
                         else {
-                            devicesKey.SetValue("ShowHPRecovery", false);
+                            targetingKey.SetValue("ShowHPRecovery", false);
                         }
                     }
                 }
@@ -2128,14 +2128,14 @@ namespace ProdConfig
                     return;
                 }
 
-                using (RegistryKey tStatusKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Targeting_HKLM, true)) {
+                using (RegistryKey targetingKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Targeting_HKLM, true)) {
                     string ieVersion = Common.GetIEVersion();
                     if (new Version(ieVersion) >= new Version("10.0.0.0")) {
-                        tStatusKey.SetValue("IE10AndHigher", true);
+                        targetingKey.SetValue("IE10AndHigher", true);
                     }
 
                     if (new Version(Common.GetHPSAVersion) >= new Version("8.3.0.0")) {
-                        tStatusKey.SetValue("ShowCtsSC", true);
+                        targetingKey.SetValue("ShowCtsSC", true);
                     }
                 }
             }
@@ -2149,7 +2149,7 @@ namespace ProdConfig
         private static void SetHpHwDiagKey(RegistryKey targetingKey)
         {
             try {
-                if (IsExistHDWiags()) {
+                if (IsExistHDWindiags()) {
                     targetingKey.SetValue("HpHwDiag", true);
                 }
             }
@@ -2160,7 +2160,7 @@ namespace ProdConfig
             }
         }
 
-        private static bool IsExistHDWiags()
+        private static bool IsExistHDWindiags()
         {
             if (new Version(Common.GetHPSAVersion) < new Version("8.4.0.0") || !Common.IsHPMachine || Common.GetOSMajorVersion() != "10") {
                 if (DebugLog.IsDebug) {
@@ -2181,20 +2181,20 @@ namespace ProdConfig
             if (hpsaLauncherVersion >= new Version("8.3.6.0") && hpsaVersion >= new Version("8.7.0.0") && configVersion >= new Version("8.0.8465.0")) {
                 string subKeyPath = "Local Settings\\Software\\Microsoft\\Windows\\CurrentVersion\\AppModel\\Repository\\Packages";
 
-                RegistryKey localClassesKey4 = Registry.ClassesRoot.OpenSubKey(subKeyPath, true);
-                if (localClassesKey4 != null) {
-                    foreach (var deviceName in localClassesKey4.GetSubKeyNames()) {
-                        if (deviceName.StartsWith("AD2F1837.HPPCHardwareDiagnosticsWindows")) {
-                            string subKeyTmp = deviceName.Substring(deviceName.IndexOf("_") + 1);
+                RegistryKey packagesKey = Registry.ClassesRoot.OpenSubKey(subKeyPath, true);
+                if (packagesKey != null) {
+                    foreach (var packageName in packagesKey.GetSubKeyNames()) {
+                        if (packageName.StartsWith("AD2F1837.HPPCHardwareDiagnosticsWindows")) {
+                            string subKeyTmp = packageName.Substring(packageName.IndexOf("_") + 1);
                             Version appVersion = new Version(subKeyTmp.Substring(0, subKeyTmp.IndexOf("_")));
 
                             if (appVersion < new Version("1.5.6.0")) {
                                 break;
                             }
 
-                            string keyTmp = deviceName + "\\HPPCHardwareDiagnosticsWindows" + "\\Capabilities\\URLAssociations";
+                            string keyTmp = packageName + "\\HPPCHardwareDiagnosticsWindows" + "\\Capabilities\\URLAssociations";
 
-                            RegistryKey subKeyTmp2 = localClassesKey4.OpenSubKey(keyTmp);
+                            RegistryKey subKeyTmp2 = packagesKey.OpenSubKey(keyTmp);
                             if (subKeyTmp2 == null) {
                                 break;
                             }
@@ -2466,10 +2466,10 @@ namespace ProdConfig
         private static void RunBatteryAndHDDTestSilently(string[] args, bool isNeedRunBatteryTest)
         {
             try {
-                bool IsLIGEn = false;
+                bool isCalledByConfigTask = false;
                 foreach (var item in args) {
                     if (item == "/noreport") {
-                        IsLIGEn = true;
+                        isCalledByConfigTask = true;
                     }
                     if (DebugLog.IsDebug) {
                         DebugLog.LogDebugMessage("arg::" + item, DebugLog.IndentType.None);
@@ -2477,7 +2477,7 @@ namespace ProdConfig
                 }
 
                 //Check whether the called is called by ConfigTask
-                if (!IsLIGEn) {
+                if (!isCalledByConfigTask) {
                     return;
                 }
 
@@ -2495,7 +2495,7 @@ namespace ProdConfig
 
                 string scanType = Common.GetScantype();
 
-                bool isExistHDWindiags = IsExistHDWiags();
+                bool isExistHDWindiags = IsExistHDWindiags();
 
                 if (scanType == "M") {
                     return;
@@ -2700,10 +2700,10 @@ namespace ProdConfig
                     string bcrLogPath = Common.ProgramDataPath() + @"\MellaDor\HP Support Framework\Logs\Application\BatteryCheck\BCROut.xml";
                     BatteryAttributesList = EventRecords.GetBCROutAttributes(bcrLogPath);
 
-                    RegistryKey localAppMgrKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Devices_HKLM, true);
+                    RegistryKey localDevicesKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Devices_HKLM, true);
 
-                    if (localAppMgrKey != null) {
-                        String simulateFlag = (String)localAppMgrKey.GetValue("SimulateEvent", "");
+                    if (localDevicesKey != null) {
+                        String simulateFlag = (String)localDevicesKey.GetValue("SimulateEvent", "");
                         //used to simulate the event test;
                         if (simulateFlag == "True") {
                             HddAttributesList = EventRecords.GetSimulateCEEmentAttributes(false);
@@ -2714,7 +2714,7 @@ namespace ProdConfig
                         }
 
                         //first get all previously stored events
-                        string previousEvents = (String)localAppMgrKey.GetValue("Events", "");
+                        string previousEvents = (String)localDevicesKey.GetValue("Events", "");
                         IList<Event> previousAllEventsList = GetPreviousEvents(previousEvents);
                         bool batteryHealthError = false;
                         int failureBatteryCount = BatteryAttributesList.Where(attribute => attribute["FailureID"] != "OK").Count();
@@ -2849,7 +2849,7 @@ namespace ProdConfig
                                 DebugLog.LogDebugMessage("begin parse the hddAttributes", DebugLog.IndentType.None);
                             }
 
-                            bool hasHPHHDogCreatedByHPPC = previousAllEventsList.Where(e => e.Category == "Storage.Health").Count() != 0;
+                            bool hasStorageHealthLogCreatedByHPPC = previousAllEventsList.Where(e => e.Category == "Storage.Health").Count() != 0;
                             bool isHDDErrorExist = false;
                             int badHDDCount = HddAttributesList.Where(attribute => attribute.Keys.Contains("z0")).Count();
 
@@ -2876,7 +2876,7 @@ namespace ProdConfig
                                     if (curHddIndex == "0") {
                                         string value = hddAttributes.Keys.Contains("z0") ? hddAttributes["z38"] : "0";
                                         Events.Add(new Event { Category = category, Value = value, EventDate = eventDate, ErrorId = errorId, FailureId = failureCode, ComponentSN = index, Index = curHddIndex });
-                                        if (hasHPHHDogCreatedByHPPC
+                                        if (hasStorageHealthLogCreatedByHPPC
                                            && (badHDDCount != 2)
                                            ) {
                                             IList<Event> hddStorageList = previousAllEventsList.Where(e => e.Category == "Storage.Health").ToList();
@@ -2906,7 +2906,7 @@ namespace ProdConfig
                                     }
                                     else if (curHddIndex == "1") {
 
-                                        if (hasHPHHDogCreatedByHPPC
+                                        if (hasStorageHealthLogCreatedByHPPC
                                            && (badHDDCount != 2)
                                            ) {
                                             IList<Event> hddStorageList = previousAllEventsList.Where(e => e.Category == "Storage.Health").ToList();
@@ -3013,7 +3013,7 @@ namespace ProdConfig
                         //only write the Events key when there are events.
                         if (Events.Count() != 0) {
                             finalJsonEvents = finalJsonEvents.Replace(",", "^");
-                            localAppMgrKey.SetValue("Events", finalJsonEvents);
+                            localDevicesKey.SetValue("Events", finalJsonEvents);
                         }
                     }
                 }
@@ -3167,8 +3167,8 @@ namespace ProdConfig
                                         deviceKey.DeleteValue(key, false);
                                     }
                                 }
-                                List<string> keyListTmp1 = KeysToDel_Common.Union(KeysToDel_CommonLocal).ToList();
-                                foreach (string key in keyListTmp1) {
+                                List<string> keysToDel = KeysToDel_Common.Union(KeysToDel_CommonLocal).ToList();
+                                foreach (string key in keysToDel) {
                                     deviceKey.DeleteValue(key, false);
                                 }
                             }
