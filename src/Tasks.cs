@@ -50,7 +50,7 @@ namespace ProductConfig
                 if (folder != null)
                 {
                     IRegisteredTask task = folder.GetTask(strName);
-                    if (task is object)
+                    if (task != null)
                     {
                         IActionCollection actions = task.Definition.Actions;
                         foreach (IAction action in actions)

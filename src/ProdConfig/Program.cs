@@ -31,7 +31,7 @@ namespace ProdConfig
             DebugLog.LogFolder = ConstantPaths.Fwork_PrgramData + "\\Debug";
             DebugLog.Init(ConstantPaths.HP_HKLM + "\\HPSATest", ConstantPaths.Fwork_PrgramData + "\\Debug", "ProductConfig", false, false);
             if (DebugLog.IsDebug) {
-                DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion.ToString() + "============", DebugLog.IndentType.None);
+                DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion + "============", DebugLog.IndentType.None);
             }
 
             #region variables
@@ -780,7 +780,7 @@ namespace ProdConfig
 
                 string osVersion = Common.GetOSVersion();
                 string win10plat = osVersion.Substring(osVersion.LastIndexOf(".") + 1);
-                if (Convert.ToInt32(win10plat) >= Convert.ToInt32("1709")) {
+                if (Convert.ToInt32(win10plat) >= 1709) {
                     bool FusionInstalled = false;
 
                     ServiceController fusionAppH = new ServiceController("HPAppHelperCap");
@@ -978,7 +978,7 @@ namespace ProdConfig
 
                     string regValue = (string)_warranty.UserDevice.DeviceKey.GetValue("EOSDate", "");
                     if (!string.IsNullOrEmpty(regValue)) {
-                        oldEOSDate = Convert.ToDateTime((string)_warranty.UserDevice.DeviceKey.GetValue("EOSDate", ""));
+                        oldEOSDate = Convert.ToDateTime(regValue);
                         if (oldEOSDate < newEOSDate) {
                             if (DebugLog.IsDebug) {
                                 DebugLog.LogDebugMessage("Registry EOS date is earlier than calculated EOS date,override the 'EOSDate'.", DebugLog.IndentType.None);
@@ -1671,7 +1671,7 @@ namespace ProdConfig
                     if (tempMasl) {
                         Common.OperateKeyForDevice(device.SerialNumber, "Masl", maslFlag, device.IsRemote, true);
                         if (DebugLog.IsDebug) {
-                            DebugLog.LogDebugMessage("masl flag for printer " + device.SerialNumber + "(" + device.Location + "): " + maslFlag.ToString(), DebugLog.IndentType.None);
+                            DebugLog.LogDebugMessage("masl flag for printer " + device.SerialNumber + "(" + device.Location + "): " + maslFlag, DebugLog.IndentType.None);
                         }
                     }
                 }
@@ -2377,7 +2377,7 @@ namespace ProdConfig
 
                     foreach (KeyValuePair<string, CapacityInfo> capacityItem in capacities) {
                         deviceKey.SetValue("Bc" + n, capacityItem.Value.Capacity);
-                        deviceKey.SetValue("Bc" + n + "Date", DateTime.Now.ToString("yyyyMMdd", new CultureInfo("en-US")).ToString());
+                        deviceKey.SetValue("Bc" + n + "Date", DateTime.Now.ToString("yyyyMMdd", new CultureInfo("en-US")));
                         deviceKey.SetValue("Battery" + n + "Sn", capacityItem.Value.SerialNumber);
                         n++;
                     }
@@ -2422,7 +2422,7 @@ namespace ProdConfig
                         XmlDocument xmlObj = new XmlDocument();
 
                         try {
-                            object obj1 = ((object[])DynamicInvoke.LastParameterSet[(object)1])[2];
+                            object obj1 = ((object[])DynamicInvoke.LastParameterSet[1])[2];
 
                             //attention: return unknown info when execute command with null battery.
                             if (!obj1.ToString().StartsWith("<?xml")) {
@@ -2795,7 +2795,7 @@ namespace ProdConfig
                                     }
 
                                     String battery1Index = "1";
-                                    String battery1Value = Convert.ToInt32(batteryAttributes["ResultCode"].Replace("h", ""), 16).ToString(); ;
+                                    String battery1Value = Convert.ToInt32(batteryAttributes["ResultCode"].Replace("h", ""), 16).ToString();
                                     String battery1Serial = batteryAttributes["SerialNumber"];
                                     Events.Add(new Event { Category = category, Value = battery1Value, EventDate = eventDate, ErrorId = errorId, FailureId = failureId, ComponentSN = battery1Serial, Index = battery1Index });
                                 }
