@@ -92,7 +92,7 @@ namespace ProductConfig
                 {
                     try
                     {
-                        string langCodeFromReg = Registry.LocalMachine.CreateSubKey(ConstantPaths.HPHC_HKLM).GetValue("Lang", "").ToString();
+                        string langCodeFromReg = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPHC_HKLM).GetValue("Lang", "").ToString();
                         Regex re = new Regex(@"[a-zA-Z0-9]{2}-[a-zA-Z0-9]{2}");
                         if (langCodeFromReg.Length != 5 || !re.IsMatch(langCodeFromReg))
                         {
@@ -476,7 +476,7 @@ namespace ProductConfig
                 if (SAVersion >= new Version("8.3.6.0") && SA4Version >= new Version("8.7.0.0") && HPCVersion >= new Version("8.0.8465.0"))
                 {
                     string windiagRegistryPath = "Local Settings\\Software\\Microsoft\\Windows\\CurrentVersion\\AppModel\\Repository\\Packages";
-                    RegistryKey windiag64Registry = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(windiagRegistryPath, true);
+                    RegistryKey windiag64Registry = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(windiagRegistryPath);
                     if (windiag64Registry != null)
                     {
                         foreach (string sub in windiag64Registry.GetSubKeyNames())
@@ -488,6 +488,7 @@ namespace ProductConfig
                                 break;
                             }
                         }
+                        windiag64Registry.Close();
                     }
                 }
             }
@@ -652,6 +653,7 @@ namespace ProductConfig
                     {
                         productNumber = queryObj["SystemSKU"].ToString();
                     }
+                    searcher.Dispose();
                 }
             }
             catch (Exception exc)
@@ -698,6 +700,8 @@ namespace ProductConfig
                 {
                     userName = mo["UserName"].ToString();
                 }
+                userCol.Dispose();
+                userSearcher.Dispose();
                 return userName.Substring(userName.LastIndexOf('\\') + 1);
             }
             catch
@@ -736,17 +740,19 @@ namespace ProductConfig
             try
             {
                 ObjectQuery processQuery = new ObjectQuery("Select * from Win32_Process Where Name = 'HPSF.exe'");
-                ManagementObjectSearcher processSearcher = new ManagementObjectSearcher(processQuery);
-                if (processSearcher.Get().Count == 0)
+                using (ManagementObjectSearcher processSearcher = new ManagementObjectSearcher(processQuery))
                 {
-                    return sidValue;
-                }
-                foreach (ManagementObject process in processSearcher.Get())
-                {
-                    string[] ownerSid = new string[1];
-                    process.InvokeMethod("GetOwnerSid", ownerSid);
-                    sidValue = ownerSid[0];
-                    return sidValue;
+                    if (processSearcher.Get().Count == 0)
+                    {
+                        return sidValue;
+                    }
+                    foreach (ManagementObject process in processSearcher.Get())
+                    {
+                        string[] ownerSid = new string[1];
+                        process.InvokeMethod("GetOwnerSid", ownerSid);
+                        sidValue = ownerSid[0];
+                        return sidValue;
+                    }
                 }
             }
             catch
@@ -803,6 +809,7 @@ namespace ProductConfig
                 prodInfo.Add("Disk" + i.ToString(), status);
                 i++;
             }
+            moSearcher.Dispose();
 
             return prodInfo;
         }
@@ -820,6 +827,8 @@ namespace ProductConfig
                 {
                     OSVersion = mo["Version"].ToString();
                 }
+                Oscol.Dispose();
+                OsSearcher.Dispose();
                 return OSVersion;
             }
             catch (Exception exc)

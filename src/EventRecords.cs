@@ -17,12 +17,14 @@ namespace ProductConfig
         public static IEnumerable<EventRecord> GetEventRecords(string logName, string query)
         {
             var eventLogQuery = new EventLogQuery(logName, PathType.LogName, query);
-            var eventLogReader = new EventLogReader(eventLogQuery);
-            EventRecord eventInstance = eventLogReader.ReadEvent();
-            while (eventInstance != null)
+            using (var eventLogReader = new EventLogReader(eventLogQuery))
             {
-                yield return eventInstance;
-                eventInstance = eventLogReader.ReadEvent();
+                EventRecord eventInstance = eventLogReader.ReadEvent();
+                while (eventInstance != null)
+                {
+                    yield return eventInstance;
+                    eventInstance = eventLogReader.ReadEvent();
+                }
             }
         }
 

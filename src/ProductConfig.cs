@@ -84,8 +84,10 @@ namespace ProductConfig
                 {
                     try
                     {
+                        m_DebugFlagRegkey = Registry.LocalMachine.OpenSubKey(m_DebugFlagRegKeyPath, true);
                         m_DebugFlagRegkey.SetValue("debug", m_IsDebug.ToString());
                         m_DebugFlagRegkey.Flush();
+                        m_DebugFlagRegkey.Close();
                     }
                     catch (Exception)
                     {
@@ -114,7 +116,7 @@ namespace ProductConfig
         private static void recordDebuglogExceptions(string context, Exception exp)
         {
             File.AppendAllText(m_LogFolder + @"\DebugLogException.txt", DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture)
-                + " in " + context + ": " + exp.ToString() + "; m_LogFolder=" + m_LogFolder);
+                + " in " + context + ": " + exp.ToString() + "; m_LogFolder=" + m_LogFolder + Environment.NewLine);
         }
 
         public static void AppendSpeicalPreLineInLog(string str)
@@ -150,6 +152,10 @@ namespace ProductConfig
 
         public static void Init(string debugFlagRegKeyPath, string logFolder, string logFileName, bool clearLog = false, bool usePIDPrefix = false)
         {
+            if (!string.IsNullOrEmpty(debugFlagRegKeyPath))
+            {
+                m_DebugFlagRegKeyPath = debugFlagRegKeyPath;
+            }
             if (m_DebugFlagRegKeyPath == string.Empty)
             {
                 m_DebugFlagRegKeyPath = "Software\\" + (File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"windows\syswow64\notepad.exe") ? @"Wow6432Node\" : string.Empty) + "MellaDor\\HPSATest";
@@ -157,6 +163,10 @@ namespace ProductConfig
             }
             debugFlagRegKeyPath = m_DebugFlagRegKeyPath;
 
+            if (!string.IsNullOrEmpty(logFolder))
+            {
+                m_LogFolder = logFolder;
+            }
             if (m_LogFolder == string.Empty)
             {
                 m_LogFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\MellaDor\\IXVEVO Support Framework\\Debug";
@@ -471,9 +481,12 @@ namespace ProductConfig
                     argsObjs = new object[] { args };
                 }
 
-                LastParameterSet.Add(Thread.CurrentThread.ManagedThreadId, argsObjs);
+                lock (LastParameterSet)
+                {
+                    LastParameterSet.Add(Thread.CurrentThread.ManagedThreadId, argsObjs);
+                }
 
-                string memberFull = assemblyName + "_" + className + "_" + memberName + "_" + argSig.Length;
+                string memberFull = assemblyName + "_" + className + "_" + memberName + "_" + string.Join<Type>(",", argSig);
                 lock (ClassReferences)
                 {
                     if (ClassReferences.ContainsKey(className_assemblyName))

@@ -60,6 +60,7 @@ namespace ProductConfig
                     string RStonePost = Convert.ToString(HPQwarePathKey.GetValue("RStonePost", ""));
                     //Get the PCSUBBRAND value
                     pcsubBrand = getINIValue(RStonePost, "PCSUBBRAND=");
+                    HPQwarePathKey.Close();
 
                 }
             }
@@ -83,7 +84,7 @@ namespace ProductConfig
                     //Find the search string
                     string strContent = contents.ToLower();
                     int indexPCSUBBRAND = strContent.IndexOf(searchStr.ToLower());
-                    if (indexPCSUBBRAND > 0)
+                    if (indexPCSUBBRAND >= 0)
                     {
                         int endOfLine = contents.IndexOf("\r", indexPCSUBBRAND);
                         if (endOfLine > 0)
@@ -154,6 +155,7 @@ namespace ProductConfig
                     RegistryKey FByte = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\mssmbios\Data", false);
                     if (FByte == null) return string.Empty;
                     byte[] fbyteValue = (byte[])FByte.GetValue("SMBiosData");
+                    FByte.Close();
                     string fbyte = Encoding.Default.GetString(fbyteValue);
 
                     // Use IndexOf as Contains seems to fail

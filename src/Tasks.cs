@@ -191,6 +191,7 @@ namespace ProductConfig
             try
             {
                 TaskSchedulerClass tasks = new TaskSchedulerClass();
+                connectSched(tasks);
                 ITaskFolder folder = tasks.GetFolder(@"\MellaDor\IXVEVO Support Assistant");
                 if (folder != null)
                 {

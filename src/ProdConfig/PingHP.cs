@@ -174,6 +174,7 @@ namespace ProdConfig
 				//Get whether HPSA is installed 
 				RegistryKey hkeyHPSA = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPHC_HKLM);
 				string hpsaInstall = (string)hkeyHPSA.GetValue("Install", "");
+				hkeyHPSA.Close();
 
 				//Send IIS report to IXVEVO Server when HPSA is installed
 				if (hpsaInstall != "0")
@@ -478,6 +479,7 @@ namespace ProdConfig
 				results.MoveNext();
 				var queryObj = results.Current;
 				uint parentId = (uint)queryObj["ParentProcessId"];
+				search.Dispose();
 				var parent = Process.GetProcessById((int)parentId);
 				return parent;
 			}
@@ -710,7 +712,7 @@ namespace ProdConfig
 			}
 			else
 			{
-				sHPSFURL.Append("&bod=" + born.ToString("MM/dd/yyyy"));
+				sHPSFURL.Append("&bod=" + born.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
 			}
 			//wsd
 			sHPSFURL.Append(FormatURLParameter("&wsd", ConstantPaths.Warranty_HKLM, "WSD", true));
@@ -1043,6 +1045,7 @@ namespace ProdConfig
 				if (keySF2 == null)
 					return "";
 				string value = (string)keySF2.GetValue(valueName);
+				keySF2.Close();
 				if (!string.IsNullOrEmpty(value))
 				{
 					if (isHPSADateStr)
@@ -1289,6 +1292,7 @@ namespace ProdConfig
 				{
 					serialNumber = obj["SerialNumber"].ToString();
 				}
+				moSearcher.Dispose();
 			}
 			catch(Exception e)
 			{
@@ -2053,6 +2057,7 @@ namespace ProdConfig
 				process.StartInfo.UseShellExecute = false;
 				process.Start();
 				process.WaitForExit();
+				process.Dispose();
 				return;
 			}
 			else

@@ -450,6 +450,7 @@ namespace ProdConfig
                     foreach (ManagementObject wmi in searcher.Get()) {
                         sysID = wmi["Product"].ToString();
                     }
+                    searcher.Dispose();
                 }
             }
             catch (Exception e) {
@@ -1295,13 +1296,16 @@ namespace ProdConfig
                 else if (!string.IsNullOrEmpty(serialNumber)) {
                     RegistryKey deviceKey;
                     if (isRemote) {
-                        deviceKey = Registry.CurrentUser.OpenSubKey(ConstantPaths.Devices_HKCU + "\\" + serialNumber, true);
+                        deviceKey = Registry.CurrentUser.OpenSubKey(ConstantPaths.Devices_HKCU + "\\" + serialNumber);
                     }
                     else {
-                        deviceKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Devices_HKLM + "\\" + serialNumber, true);
+                        deviceKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Devices_HKLM + "\\" + serialNumber);
                     }
 
                     productNumber = Common.GetDeviceRegValue(deviceKey, "ProductNumber");
+                    if (deviceKey != null) {
+                        deviceKey.Close();
+                    }
                 }
 
                 //get the RegionCode.
@@ -1756,6 +1760,8 @@ namespace ProdConfig
                                 try {
                                     using (RegistryKey deviceKey = LocalSessionKey.OpenSubKey(SerialNumber, true)) {
                                         if (deviceKey == null) {
+                                            DynamicInvoke.Cleanup(assemblyPath, className3);
+                                            System.Runtime.InteropServices.Marshal.ReleaseComObject(device);
                                             continue;
                                         }
                                         string locationInfoFromReg = (string)deviceKey.GetValue("Location", "");
@@ -1797,6 +1803,9 @@ namespace ProdConfig
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(ddc);
                     }
                 }
+            }
+            if (LocalSessionKey != null) {
+                LocalSessionKey.Close();
             }
             return isLocationUpdated;
         }
@@ -2986,6 +2995,8 @@ namespace ProdConfig
                                                 break;
                                             }
                                         }
+                                        collection.Dispose();
+                                        wmiSearcher.Dispose();
 
                                         //Add disk event
                                         string eventDateH0 = item.EventDate;
@@ -3015,6 +3026,7 @@ namespace ProdConfig
                             finalJsonEvents = finalJsonEvents.Replace(",", "^");
                             localDevicesKey.SetValue("Events", finalJsonEvents);
                         }
+                        localDevicesKey.Close();
                     }
                 }
 
@@ -3180,7 +3192,7 @@ namespace ProdConfig
                     if (HKCUSessionKey != null) {
                         foreach (var deviceName in HKCUSessionKey.GetSubKeyNames()) {
                             using (RegistryKey deviceKey = HKCUSessionKey.OpenSubKey(deviceName, true)) {
-                                string productType = (string)deviceKey.GetValue("ProductType", "0");
+                                string productType = (string)deviceKey.GetValue("ProductType", "1");
                                 if (productType == "1") {
                                     foreach (string key in KeysToDel_Printer) {
                                         deviceKey.DeleteValue(key, false);

@@ -30,7 +30,7 @@ namespace System.Diagnostics.Eventing.Reader
         internal string Query { get; private set; }
     }
 
-    public class EventLogReader
+    public class EventLogReader : IDisposable
     {
         private readonly Queue<EventRecord> records = new Queue<EventRecord>();
 
@@ -59,6 +59,10 @@ namespace System.Diagnostics.Eventing.Reader
         public EventRecord ReadEvent()
         {
             return records.Count > 0 ? records.Dequeue() : null;
+        }
+
+        public void Dispose()
+        {
         }
 
         private static string Condition(string query, string pattern)

@@ -87,7 +87,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementBaseObject> instances;
 
@@ -99,6 +99,10 @@ namespace System.Management
         public int Count
         {
             get { return instances.Count; }
+        }
+
+        public void Dispose()
+        {
         }
 
         public ManagementObjectEnumerator GetEnumerator()

@@ -4,7 +4,8 @@
 // <tasks><folder path="\MellaDor\IXVEVO Support Assistant">
 //   <task name="Product Configurator" state="Ready"><exec path="..." arguments="/noreport" workingDirectory="..." /></task>
 // </folder></tasks>
-// A missing folder or task throws FileNotFoundException, as the service does.
+// A missing folder or task throws FileNotFoundException, as the service does, and GetFolder
+// before Connect throws InvalidOperationException, as the service refuses a call before it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,6 +34,10 @@ namespace IXVEVO.SupportFramework.Service.Scheduler
 
         public ITaskFolder GetFolder(string path)
         {
+            if (!Connected)
+            {
+                throw new InvalidOperationException("The Task Scheduler service is not connected.");
+            }
             return TaskStore.Folder(path);
         }
 

@@ -49,6 +49,7 @@ namespace ProductConfig.Tests
         internal void SetUser(string key, params string[] nameValues) { Write(UserStore, key, nameValues); }
         internal Dictionary<string, string> Local(string key) { return Read(MachineStore, key); }
         internal Dictionary<string, string> User(string key) { return Read(UserStore, key); }
+        internal bool LocalExists(string key) { return Directory.Exists(KeyDir(MachineStore, key)); }
 
         /// <summary>
         /// The host data of the stand-ins: the vendor PC's owner SID and the instances given

@@ -67,7 +67,7 @@ namespace ProductConfig.Tests
                 host.SetLocal(ConstantPaths.Devices_HKLM + @"\notebook1", "ProductType", "2");
                 host.SetUser(ConstantPaths.Devices_HKCU + @"\remote1", stale);
                 host.SetUser(ConstantPaths.Devices_HKCU + @"\remote2", stale);
-                host.SetUser(ConstantPaths.Devices_HKCU + @"\remote2", "ProductType", "1");
+                host.SetUser(ConstantPaths.Devices_HKCU + @"\remote2", "ProductType", "2");
                 host.SetLocal(ConstantPaths.Targeting_HKLM, "SessionId", "S1", "Old", "True");
                 host.SetLocal(ConstantPaths.Devices_HKLM, "NoAV", "True");
 
@@ -75,8 +75,8 @@ namespace ProductConfig.Tests
 
                 Assert.Equal("", Kept(host.Local(ConstantPaths.Devices_HKLM + @"\printer1")));
                 Assert.Equal("ACREnabled,ink_Y", Kept(host.Local(ConstantPaths.Devices_HKLM + @"\notebook1")));
-                Assert.Equal("ACREnabled,ink_Y,AfterEOS", Kept(host.User(ConstantPaths.Devices_HKCU + @"\remote1")));
-                Assert.Equal("AfterEOS", Kept(host.User(ConstantPaths.Devices_HKCU + @"\remote2")));
+                Assert.Equal("AfterEOS", Kept(host.User(ConstantPaths.Devices_HKCU + @"\remote1")));
+                Assert.Equal("ACREnabled,ink_Y,AfterEOS", Kept(host.User(ConstantPaths.Devices_HKCU + @"\remote2")));
                 Assert.Equal("S1", host.Local(ConstantPaths.Targeting_HKLM)["SessionId"]);
                 Assert.False(host.Local(ConstantPaths.Targeting_HKLM).ContainsKey("Old"));
                 Assert.False(host.Local(ConstantPaths.Devices_HKLM).ContainsKey("NoAV"));
@@ -213,6 +213,7 @@ namespace ProductConfig.Tests
                 Assert.Equal("True", targeting["ShowCtsSC"]);
                 Assert.Equal("True", targeting["ShowEService"]);
                 Assert.Equal("True", targeting["HPSureHeal"]);
+                Assert.False(host.LocalExists(ConstantPaths.HPHC_HKLM), "reading the UI language creates no key");
             }
         }
 

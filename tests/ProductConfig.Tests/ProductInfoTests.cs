@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using Microsoft.Win32;
 using Xunit;
@@ -51,6 +52,26 @@ namespace ProductConfig.Tests
                 Environment.SetEnvironmentVariable("SEG.PRM", null);
             }
             Assert.False(new ProductInfo().IsPremiumProduct);
+        }
+
+        [Fact]
+        public void WithoutFeatureBytesTheSubBrandOnTheFirstLineTells()
+        {
+            InProcess.Reset();
+            string rStonePost = Path.Combine(InProcess.Dir, "RStone.ini");
+            File.WriteAllText(rStonePost, "PCSUBBRAND=Crossfire\r\nPCBRAND=x\r\n");
+            using (RegistryKey hpqware = Registry.Users.CreateSubKey(@".DEFAULT\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders\IXVEVO\HPQware"))
+            {
+                hpqware.SetValue("RStonePost", rStonePost);
+            }
+            try
+            {
+                Assert.True(new ProductInfo().IsTouchSmartProduct);
+            }
+            finally
+            {
+                Registry.Users.DeleteSubKeyTree(".DEFAULT", false);
+            }
         }
     }
 }
